@@ -106,6 +106,17 @@ public sealed class MolliePaymentGateway :
         return new PaymentSession(gatewayPaymentId, checkoutUrl);
     }
 
+    /// <summary>The host's read of a payment, asked of Mollie with the configured API key.</summary>
+    /// <remarks>Throws: <see cref="ArgumentException"/>, <see cref="MollieApiException"/> and
+    /// <see cref="InvalidOperationException"/>. Does not retry.</remarks>
+    public async Task<GatewayPaymentStatus> GetPaymentStatusAsync(string gatewayOrderId, CancellationToken ct)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(gatewayOrderId);
+
+        var payment = await CreateClient().GetPaymentAsync(gatewayOrderId, ct);
+        return MolliePaymentStatusMapper.Map(payment, gatewayOrderId, _logger);
+    }
+
     /// <summary>The gateway's configured status, asked of Mollie with the configured API key.</summary>
     public async Task<PluginStatusReport> GetStatusAsync(CancellationToken ct)
     {

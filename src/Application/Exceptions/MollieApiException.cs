@@ -6,7 +6,7 @@ namespace Renrelia.Hostpanel.Plugins.Mollie.Application.Exceptions;
 public sealed class MollieApiException(
     string operation,
     int httpStatus,
-    string? title,
+    string? title = null,
     Exception? innerException = null)
     : Exception(BuildMessage(operation, httpStatus, title), innerException)
 {
