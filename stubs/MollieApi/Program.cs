@@ -52,8 +52,9 @@ app.Use(async (context, next) =>
     context.Response.Body = buffer;
     await next();
     context.Response.Body = original;
-    replies[(mode, idempotencyKey)] = (context.Response.StatusCode, buffer.ToArray());
-    await original.WriteAsync(buffer.ToArray());
+    var answer = buffer.ToArray();
+    replies[(mode, idempotencyKey)] = (context.Response.StatusCode, answer);
+    await original.WriteAsync(answer);
 });
 
 app.MapPost("/v2/payments", (HttpContext context, JsonObject body) =>
