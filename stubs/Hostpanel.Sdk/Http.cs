@@ -17,39 +17,21 @@ public sealed class PluginHttp(TimeProvider timeProvider)
     /// <summary>Sends and returns once the headers are in.</summary>
     /// <exception cref="PluginHttpException">The send failed or the timeout ran out.</exception>
     /// <exception cref="OperationCanceledException">The caller cancelled.</exception>
-    public async Task<HttpResponseMessage> SendAsync(
+    public Task<HttpResponseMessage> SendAsync(
         HttpClient client, HttpRequestMessage request, TimeSpan timeout, CancellationToken ct)
-    {
-        using var budget = new CancellationTokenSource(timeout, timeProvider);
-        using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, budget.Token);
-        try
-        {
-            return await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, linked.Token);
-        }
-        catch (HttpRequestException ex)
-        {
-            throw new PluginHttpException(PluginHttpFault.SendFailed, ex);
-        }
-        catch (OperationCanceledException ex) when (!ct.IsCancellationRequested)
-        {
-            throw new PluginHttpException(PluginHttpFault.TimedOut, ex);
-        }
-    }
+        => WithinAsync(timeout, ct, token => client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token));
 
     /// <summary>Reads the body, at most <paramref name="maxBytes"/> of it, within the timeout.</summary>
     /// <exception cref="PluginHttpException">The body is larger, or the timeout ran out.</exception>
-    public async Task<byte[]> ReadBoundedAsync(
+    public Task<byte[]> ReadBoundedAsync(
         HttpResponseMessage response, int maxBytes, TimeSpan timeout, CancellationToken ct)
-    {
-        using var budget = new CancellationTokenSource(timeout, timeProvider);
-        using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, budget.Token);
-        try
+        => WithinAsync(timeout, ct, async token =>
         {
-            await using var body = await response.Content.ReadAsStreamAsync(linked.Token);
+            await using var body = await response.Content.ReadAsStreamAsync(token);
             using var buffer = new MemoryStream();
             var chunk = new byte[16 * 1024];
             int read;
-            while ((read = await body.ReadAsync(chunk, linked.Token)) > 0)
+            while ((read = await body.ReadAsync(chunk, token)) > 0)
             {
                 if (buffer.Length + read > maxBytes)
                 {
@@ -60,6 +42,19 @@ public sealed class PluginHttp(TimeProvider timeProvider)
             }
 
             return buffer.ToArray();
+        });
+
+    /// <summary>
+    /// Runs one stage under its own budget: a failed send or the budget running out becomes a
+    /// <see cref="PluginHttpException"/>, while the caller's own cancellation stays as it is.
+    /// </summary>
+    private async Task<T> WithinAsync<T>(TimeSpan timeout, CancellationToken ct, Func<CancellationToken, Task<T>> stage)
+    {
+        using var budget = new CancellationTokenSource(timeout, timeProvider);
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, budget.Token);
+        try
+        {
+            return await stage(linked.Token);
         }
         catch (HttpRequestException ex)
         {
