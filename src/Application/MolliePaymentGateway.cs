@@ -81,8 +81,7 @@ public sealed class MolliePaymentGateway :
         ArgumentNullException.ThrowIfNull(instruction);
         RequireHttpsReturnUrl(instruction.ReturnUrl, nameof(instruction));
 
-        // Only a customer id is kept; a mandate id is never sent to
-        // /v2/customers/{customerId}/payments.
+        // Only a customer id is kept; a mandate id is never sent as the payment's customerId.
         var customerId = instruction.SavePaymentMethod && Domain.MollieIdentifiers.IsCustomerId(instruction.CustomerRef)
             ? instruction.CustomerRef : null;
 
@@ -515,8 +514,7 @@ public sealed class MolliePaymentGateway :
     {
         ArgumentNullException.ThrowIfNull(context);
 
-        // Only a customer id is kept; a mandate id is never sent to
-        // /v2/customers/{customerId}/payments.
+        // Only a customer id is kept; a mandate id is never sent as the payment's customerId.
         if (!Domain.MollieIdentifiers.IsCustomerId(context.CustomerRef))
         {
             throw new ArgumentException("The customer is not a Mollie customer id.", nameof(context));

@@ -17,9 +17,9 @@ namespace Renrelia.Hostpanel.Plugins.Mollie.Application;
 /// </remarks>
 internal sealed class MollieStoredMethods
 {
-    /// <summary>The answer when Mollie says there is no such resource, returned as data rather than raised.</summary>
     private const string FirstSequenceDoc = "";
 
+    /// <summary>The answer when Mollie says there is no such resource, returned as data rather than raised.</summary>
     private const int NotFoundStatus = 404;
 
     /// <summary>The sequence type of the payment that first set up a mandate.</summary>

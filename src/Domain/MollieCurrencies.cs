@@ -35,7 +35,7 @@ internal static class MollieCurrencies
 	/// </summary>
 	/// <param name="alpha">The alphabetic code to look up.</param>
 	/// <returns>The currency, or <see langword="null"/> when the plugin does not model it.</returns>
-	public static MollieCurrency? FromAlpha(string alpha)
+	public static MollieCurrency? FromAlpha(string? alpha)
 	{
 		// Case-insensitive, so "eur" finds EUR; an unlisted code yields null rather than a default
 		// currency.

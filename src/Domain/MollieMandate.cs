@@ -18,9 +18,9 @@ namespace Renrelia.Hostpanel.Plugins.Mollie.Domain;
 /// <param name="CardExpiryDate">The card's expiry as Mollie wrote it, <c>YYYY-MM-DD</c>, for a card mandate and <see langword="null"/> for every other method. Carried as text; <see cref="ExpiryOfCard"/> is where it is actually read.</param>
 /// <param name="ConsumerAccount">The account a Direct Debit mandate pays in, exactly as Mollie writes it — a masked IBAN — or <see langword="null"/> for every other method. <see cref="Last4"/> is read off its last four characters.</param>
 internal sealed record MollieMandate(
-	string Id,
-	string Status,
-	string Method,
+	string? Id,
+	string? Status,
+	string? Method,
 	string? CardLabel,
 	string? CardNumber,
 	string? CardExpiryDate,

@@ -14,14 +14,14 @@ namespace Renrelia.Hostpanel.Plugins.Mollie.Infrastructure;
 /// <summary>
 /// The adapter's single HTTP edge — the only type in the assembly that issues
 /// real Mollie traffic. The payload shapes live in <see cref="MollieRequests"/>
-/// and the wire decoding in <see cref="MollieModelExtensions"/>, so this client
+/// and the wire decoding in the <c>Dtos</c> records' <c>ToDomain</c>, so this client
 /// is only the transport itself.
 /// </summary>
 /// <remarks>
-/// Reachable only via the plugin's DI container.
+/// Made by <c>MolliePaymentGateway</c> for each call, with the API key of the mode it asks in.
 ///
 /// <para>
-/// The client retains the <c>sk_</c> API key for every request, which is why
+/// The client retains the <c>test_</c> or <c>live_</c> API key for every request, which is why
 /// the outbound gateway's SSRF guarantee — refusing the host before handing it
 /// the key — is what makes key injection safe, and why <see cref="SendAsync"/>
 /// re-checks the redirect target: following one is a network fetch the guard
@@ -70,14 +70,14 @@ internal sealed class MollieApiClient : IMollieApi
     private readonly string _apiKey;
     private readonly ILogger _logger;
 
-    /// <param name="http">The named client from <c>MollieHttpClientFactory</c>;
+    /// <param name="http">The host's named <c>mollie</c> client;
     /// it owns the dedicated <c>SocketsHttpHandler</c>, connect callback and
     /// response-header timeout. It must have automatic redirects disabled.</param>
     /// <param name="pluginHttp">The SDK transport that single-flights the
     /// request, arms the body timeout as a sibling, and rejects a redirect to a
     /// non-final host. Without <see cref="PluginHttp.EnsureFinalHost"/> the key
     /// rides an <c>Authorization</c> header the guard never saw.</param>
-    /// <param name="apiKey">Mollie <c>sk_</c> key — a plugin-kernel secret,
+    /// <param name="apiKey">Mollie <c>test_</c> or <c>live_</c> key — a plugin-kernel secret,
     /// revealed once from the encrypted store and retained only by this client.</param>
     public MollieApiClient(HttpClient http, PluginHttp pluginHttp, string apiKey, ILogger logger)
     {
@@ -165,7 +165,7 @@ internal sealed class MollieApiClient : IMollieApi
     }
 
     /// <inheritdoc />
-    public async Task<string> CreateCustomerAsync(string clientReference, string email, string name, string idempotencyKey, CancellationToken ct)
+    public async Task<string?> CreateCustomerAsync(string clientReference, string? email, string? name, string idempotencyKey, CancellationToken ct)
     {
         var body = MollieRequests.Customer(clientReference, email, name);
         var text = await SendAsync(HttpMethod.Post, MollieEndpoints.Customers, CreateCustomerOperation, body, idempotencyKey, ct);

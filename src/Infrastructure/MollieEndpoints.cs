@@ -14,8 +14,8 @@ internal static class MollieEndpoints
     public const string Methods = "/v2/methods";
 
     /// <summary>Page size for every paginated listing this adapter reads.
-    /// Mollie caps list endpoints at 250; one page keeps the first-match search
-    /// in MollieCheckout deterministic over a customer's full instrument set.</summary>
+    /// Mollie caps list endpoints at 250; one page keeps the first-match searches
+    /// over a payment's refunds and a customer's mandates deterministic.</summary>
     private const int ListLimit = 250;
 
     /// <summary>Path segments may come from our own references, never from raw

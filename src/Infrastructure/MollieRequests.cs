@@ -131,7 +131,7 @@ internal static class MollieRequests
     /// is the orphan-recovery hook — a customer created but never persisted
     /// locally is found again by listing and reading it — and the record keeps no
     /// other host datum.</summary>
-    public static string Customer(string clientReference, string email, string name)
+    public static string Customer(string clientReference, string? email, string? name)
     {
         var body = new System.Text.Json.Nodes.JsonObject
         {

@@ -17,7 +17,7 @@ internal interface IMollieApi
     Task<MolliePayment> CreatePaymentAsync(
         PaymentInstruction instruction,
         MollieCurrency currency,
-        string customerId,
+        string? customerId,
         string idempotencyKey,
         CancellationToken ct);
 
@@ -62,7 +62,7 @@ internal interface IMollieApi
     /// <remarks>
     /// The returned id is checked by the caller before it is trusted.
     /// </remarks>
-    Task<string> CreateCustomerAsync(
+    Task<string?> CreateCustomerAsync(
         string clientReference,
         string? email,
         string? name,
