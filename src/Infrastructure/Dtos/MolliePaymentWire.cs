@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-
-using CoreMolliePayment = Renrelia.Hostpanel.Plugins.Mollie.Domain.MolliePayment;
+using Renrelia.Hostpanel.Plugins.Mollie.Domain;
 
 namespace Renrelia.Hostpanel.Plugins.Mollie.Infrastructure.Dtos;
 
@@ -31,16 +30,16 @@ internal sealed record MolliePaymentWire(
     [property: JsonPropertyName("mandateId")]
     string? MandateId = null,
     [property: JsonPropertyName("metadata")]
-    System.Text.Json.JsonElement? Metadata = null,
+    JsonElement? Metadata = null,
     [property: JsonPropertyName("amountChargedBack")]
     MollieAmountWire? AmountChargedBack = null)
 {
-    public CoreMolliePayment ToDomain()
+    public MolliePayment ToDomain()
     {
         var chargeKey = ReadChargeKey();
         // Arguments are positional. Amount passes currency before value, while remaining and
         // charged-back pass value before currency. Keep each pair aligned with the constructor.
-        return new CoreMolliePayment(
+        return new MolliePayment(
             Id,
             Status,
             Links?.Checkout?.Href,
@@ -62,7 +61,7 @@ internal sealed record MolliePaymentWire(
         // Metadata that is absent, JSON null or not an object gives no key. A non-string chargeKey
         // such as 42 is ignored rather than converted.
         if (Metadata is not { ValueKind: JsonValueKind.Object } meta
-            || !meta.TryGetProperty("chargeKey", out var key)
+            || !meta.TryGetProperty(MollieRequests.ChargeKeyMember, out var key)
             || key.ValueKind != JsonValueKind.String)
         {
             return null;

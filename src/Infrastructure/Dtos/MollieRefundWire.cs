@@ -1,11 +1,6 @@
-using System.Collections.Generic;
-using System.Linq;
-
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Renrelia.Hostpanel.Plugins.Mollie.Domain;
-using CoreMollieClientRefund = Renrelia.Hostpanel.Plugins.Mollie.Domain.MollieRefundPage;
-using CoreMollieRefund = Renrelia.Hostpanel.Plugins.Mollie.Domain.MollieRefund;
 
 namespace Renrelia.Hostpanel.Plugins.Mollie.Infrastructure.Dtos;
 
@@ -14,12 +9,12 @@ internal sealed record MollieRefundListWire(
 [property: JsonPropertyName("_embedded")] MollieRefundEmbeddedWire? Embedded,
 [property: JsonPropertyName("_links")] MollieListLinksWire? Links = null)
 {
-    public CoreMollieClientRefund ToDomain()
+    public MollieRefundPage ToDomain()
     {
-        var refunds = Embedded?.Refunds?.Select(r => r.ToDomain()).ToList() ?? new List<CoreMollieRefund>();
+        var refunds = Embedded?.Refunds?.Select(r => r.ToDomain()).ToList() ?? new List<MollieRefund>();
         // Any non-null next href, even an empty one, reports more refunds. The link itself is
         // neither parsed nor kept.
-        return new CoreMollieClientRefund(refunds, Links?.Next?.Href != null);
+        return new MollieRefundPage(refunds, Links?.Next?.Href != null);
     }
 }
 
@@ -63,7 +58,7 @@ internal sealed record MollieRefundWire(
 
         // The kind is checked before GetString because GetString throws on any kind other than a
         // string or null, so a numeric refundId yields null instead.
-        return metadata.TryGetProperty("refundId", out JsonElement value) && value.ValueKind == JsonValueKind.String
+        return metadata.TryGetProperty(MollieRequests.RefundIdMember, out JsonElement value) && value.ValueKind == JsonValueKind.String
             ? value.GetString()
             : null;
     }

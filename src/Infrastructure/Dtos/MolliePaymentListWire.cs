@@ -1,10 +1,5 @@
-using System.Collections.Generic;
-using System.Linq;
-
 using System.Text.Json.Serialization;
-using System;
-using CoreMollieClientPayment = Renrelia.Hostpanel.Plugins.Mollie.Domain.MolliePaymentPage;
-using CoreMolliePayment = Renrelia.Hostpanel.Plugins.Mollie.Domain.MolliePayment;
+using Renrelia.Hostpanel.Plugins.Mollie.Domain;
 
 namespace Renrelia.Hostpanel.Plugins.Mollie.Infrastructure.Dtos;
 
@@ -19,12 +14,12 @@ internal sealed record MolliePaymentListWire(
     /// </summary>
     private const string CursorParameter = "from";
 
-    public CoreMollieClientPayment ToDomain()
+    public MolliePaymentPage ToDomain()
     {
         // A missing _embedded or payments array yields an empty page rather than null, and payment
         // order is preserved.
-        var payments = Embedded?.Payments?.Select(p => p.ToDomain()).ToList() ?? new List<CoreMolliePayment>();
-        return new CoreMollieClientPayment(payments, ReadCursor());
+        var payments = Embedded?.Payments?.Select(p => p.ToDomain()).ToList() ?? new List<MolliePayment>();
+        return new MolliePaymentPage(payments, ReadCursor());
     }
 
     private string? ReadCursor()
