@@ -10,6 +10,7 @@ using Renrelia.Hostpanel.Plugins.Mollie.Application.Exceptions;
 using Renrelia.Hostpanel.Plugins.Mollie.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.Mollie.Domain;
 using Renrelia.Hostpanel.Plugins.Mollie.Domain.Enums;
+using Renrelia.Hostpanel.Plugins.Mollie.Infrastructure;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
@@ -70,7 +71,7 @@ public sealed class MolliePaymentGateway :
     /// currency.
     /// </summary>
     public bool AcceptsCurrency(string currencyNumeric)
-        => Domain.MollieCurrencies.FromNumeric(currencyNumeric) is not null;
+        => MollieCurrencies.FromNumeric(currencyNumeric) is not null;
 
     // ---------------------------------------------------------------- payment
 
@@ -82,7 +83,7 @@ public sealed class MolliePaymentGateway :
         RequireHttpsReturnUrl(instruction.ReturnUrl, nameof(instruction));
 
         // Only a customer id is kept; a mandate id is never sent as the payment's customerId.
-        var customerId = instruction.SavePaymentMethod && Domain.MollieIdentifiers.IsCustomerId(instruction.CustomerRef)
+        var customerId = instruction.SavePaymentMethod && MollieIdentifiers.IsCustomerId(instruction.CustomerRef)
             ? instruction.CustomerRef : null;
 
         // A null currency falls back to the configured one. An unsupported numeric code throws
@@ -91,7 +92,7 @@ public sealed class MolliePaymentGateway :
 
         // The id keys on who will be charged now, so a remembered method and a one-off
         // card asked of the same customer never answer with each other's payment.
-        var idempotencyKey = Domain.MollieRequestIds.ForPayment(
+        var idempotencyKey = MollieRequestIds.ForPayment(
             instruction.OrderNumber, instruction.AmountMinor, currency.Alpha, instruction.ReturnUrl, customerId);
 
         // Mode and key are read each time a client is created, and a missing or mismatched key
@@ -267,7 +268,7 @@ public sealed class MolliePaymentGateway :
 
         // A hostpanel refund id names nothing Mollie keeps, so it cannot find the
         // refund it is asked about.
-        if (!Domain.MollieIdentifiers.IsRefundId(gatewayReference))
+        if (!MollieIdentifiers.IsRefundId(gatewayReference))
         {
             throw new ArgumentException("The reference is not a Mollie refund id.", nameof(gatewayReference));
         }
@@ -292,7 +293,7 @@ public sealed class MolliePaymentGateway :
         };
     }
 
-    private async Task<Domain.MollieRefund> RefundCoreAsync(
+    private async Task<MollieRefund> RefundCoreAsync(
         string gatewayOrderId,
         long amountMinor,
         string? hostRefundId,
@@ -358,8 +359,8 @@ public sealed class MolliePaymentGateway :
         // carries the same key. Without one, no recovery lookup ran and the key is built from no
         // part of the request.
         var idempotencyKey = hostRefundId is null
-            ? Domain.MollieRequestIds.ForRefund()
-            : Domain.MollieRequestIds.ForRefund(hostRefundId);
+            ? MollieRequestIds.ForRefund()
+            : MollieRequestIds.ForRefund(hostRefundId);
 
         var refund = await client.CreateRefundAsync(
             gatewayOrderId, currency, amountMinor, hostRefundId, idempotencyKey, ct);
@@ -379,7 +380,7 @@ public sealed class MolliePaymentGateway :
         return refund;
     }
 
-    private static PaymentRefundResult? StateOf(Domain.MollieRefund refund)
+    private static PaymentRefundResult? StateOf(MollieRefund refund)
     {
         // Without an id there is nothing for a recovery to find, so no state is reported —
         // it is not a failed refund.
@@ -405,7 +406,7 @@ public sealed class MolliePaymentGateway :
             or MollieRefundStatus.Processing
             or MollieRefundStatus.Refunded;
 
-    private static void RequireRefundable(Domain.MolliePayment payment, MollieCurrency currency, long amountMinor)
+    private static void RequireRefundable(MolliePayment payment, MollieCurrency currency, long amountMinor)
     {
         // "Null/omitted if the value has already been fully refunded." — the precondition
         // a caller may assume is exactly what this check tests.
@@ -431,7 +432,7 @@ public sealed class MolliePaymentGateway :
 
     // Looks on the first page of the payment's refunds for an accepted one made under
     // the hostpanel refund id.
-    private static async Task<Domain.MollieRefund?> FindEarlierRefundAsync(
+    private static async Task<MollieRefund?> FindEarlierRefundAsync(
         IMollieApi client,
         string paymentId,
         string hostRefundId,
@@ -515,7 +516,7 @@ public sealed class MolliePaymentGateway :
         ArgumentNullException.ThrowIfNull(context);
 
         // Only a customer id is kept; a mandate id is never sent as the payment's customerId.
-        if (!Domain.MollieIdentifiers.IsCustomerId(context.CustomerRef))
+        if (!MollieIdentifiers.IsCustomerId(context.CustomerRef))
         {
             throw new ArgumentException("The customer is not a Mollie customer id.", nameof(context));
         }
@@ -527,7 +528,7 @@ public sealed class MolliePaymentGateway :
             ConfiguredCurrency(),
             context.CustomerRef,
             context.ReturnUrl,
-            Domain.MollieRequestIds.ForSaveMethod(),
+            MollieRequestIds.ForSaveMethod(),
             ct);
 
         var (gatewayPaymentId, checkoutUrl) = RequireMollieCheckout(payment);
@@ -547,7 +548,7 @@ public sealed class MolliePaymentGateway :
         ArgumentNullException.ThrowIfNull(instruction);
 
         // Unlike CreatePaymentAsync, a stored charge has no fallback to the configured currency.
-        var currency = Domain.MollieCurrencies.FromNumeric(instruction.Currency)
+        var currency = MollieCurrencies.FromNumeric(instruction.Currency)
          ?? throw new ArgumentException("Mollie does not settle in the currency of the charge.", nameof(instruction));
 
         return await new MollieStoredCharges(CreateClient(), _logger).ChargeAsync(instruction, currency, ct);
@@ -577,12 +578,12 @@ public sealed class MolliePaymentGateway :
     private static bool IsRefusedKey(MollieApiException failure)
         => failure.HttpStatus is 401 or 403;
 
-    private static (string PaymentId, string CheckoutUrl) RequireMollieCheckout(Domain.MolliePayment payment)
+    private static (string PaymentId, string CheckoutUrl) RequireMollieCheckout(MolliePayment payment)
     {
         // An empty id counts as missing, just like a null one.
         if (payment.Id is { Length: > 0 } id
             && payment.CheckoutUrl is { } checkoutUrl
-            && Domain.MollieHosts.IsMollieHttpsUrl(checkoutUrl))
+            && MollieHosts.IsMollieHttpsUrl(checkoutUrl))
         {
             return (id, checkoutUrl);
         }
@@ -612,13 +613,13 @@ public sealed class MolliePaymentGateway :
 
         // A key whose prefix does not match its mode fails here, before any request, so a live key
         // under test_api_key is never used.
-        if (!Domain.MollieApiKeys.Matches(mode, apiKey))
+        if (!MollieApiKeys.Matches(mode, apiKey))
         {
             throw new InvalidOperationException(
-                $"Mollie: the '{setting}' setting must start with '{Domain.MollieApiKeys.Prefix(mode)}'.");
+                $"Mollie: the '{setting}' setting must start with '{MollieApiKeys.Prefix(mode)}'.");
         }
 
-        return new Infrastructure.MollieApiClient(_http, _pluginHttp, apiKey, _logger);
+        return new MollieApiClient(_http, _pluginHttp, apiKey, _logger);
     }
 
     // True when the mode has the right kind of key typed in: the cross-check only
@@ -627,7 +628,7 @@ public sealed class MolliePaymentGateway :
     {
         var apiKey = ConfiguredApiKey(mode);
 
-        return apiKey is not null && Domain.MollieApiKeys.Matches(mode, apiKey);
+        return apiKey is not null && MollieApiKeys.Matches(mode, apiKey);
     }
 
     /// <summary>
@@ -658,18 +659,18 @@ public sealed class MolliePaymentGateway :
             }
             : throw new InvalidOperationException($"Mollie: the 'mode' setting must be '{TestModeName}' or '{LiveModeName}'.");
 
-    private Domain.MollieCurrency CurrencyOf(string? numeric)
+    private MollieCurrency CurrencyOf(string? numeric)
         => numeric is not null
-            ? Domain.MollieCurrencies.FromNumeric(numeric)
+            ? MollieCurrencies.FromNumeric(numeric)
               ?? throw new ArgumentException("Mollie does not settle in the currency of the payment.", nameof(numeric))
             : ConfiguredCurrency();
 
     /// <summary>
     /// This setting holds the alphabetic currency code, whereas instructions carry numeric codes.
     /// </summary>
-    private Domain.MollieCurrency ConfiguredCurrency()
+    private MollieCurrency ConfiguredCurrency()
         => GetConfig("currency") is { } currency && currency.Trim() is { Length: > 0 } trimmed
-            ? Domain.MollieCurrencies.FromAlpha(trimmed)
+            ? MollieCurrencies.FromAlpha(trimmed)
               ?? throw new InvalidOperationException($"Mollie: '{trimmed}' is not a currency Mollie settles in.")
             : throw new InvalidOperationException("Mollie: the 'currency' setting is required.");
 }

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
+using System.Text;
 using System.Text.Json;
 using Renrelia.Hostpanel.Plugins.Mollie.Application.Exceptions;
 using Renrelia.Hostpanel.Plugins.Mollie.Application.Interfaces;
@@ -250,7 +251,7 @@ internal sealed class MollieApiClient : IMollieApi
         {
             // The body is sent as UTF-8 JSON, with the content type set to match; requests without
             // a body send no content at all.
-            request.Content = new StringContent(jsonBody, System.Text.Encoding.UTF8, "application/json");
+            request.Content = new StringContent(jsonBody, Encoding.UTF8, "application/json");
         }
 
         try
@@ -265,7 +266,7 @@ internal sealed class MollieApiClient : IMollieApi
             var bytes = await _pluginHttp.ReadBoundedAsync(response, MaxResponseBytes, RequestTimeout, ct);
             // Invalid UTF-8 sequences become replacement characters instead of throwing, so a
             // garbled body reaches the JSON decoder and fails there.
-            var text = System.Text.Encoding.UTF8.GetString(bytes);
+            var text = Encoding.UTF8.GetString(bytes);
 
             // The typed fault carries no URL, key or body text, so it cannot leak
             // a secret into a log line.

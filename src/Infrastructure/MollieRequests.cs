@@ -1,4 +1,5 @@
 using System.Net.Mail;
+using System.Text.Json.Nodes;
 using Renrelia.Hostpanel.Plugins.Mollie.Domain;
 using Hostpanel.Sdk.Plugins.Payment;
 
@@ -51,12 +52,12 @@ internal static class MollieRequests
     {
         // JsonObject escapes every value on serialization, so quotes or control characters in a
         // description cannot alter the body's structure.
-        var body = new System.Text.Json.Nodes.JsonObject
+        var body = new JsonObject
         {
             ["amount"] = Money(currency, instruction.AmountMinor),
             ["description"] = string.IsNullOrWhiteSpace(instruction.Description) ? instruction.OrderNumber : instruction.Description,
             ["redirectUrl"] = instruction.ReturnUrl,
-            ["metadata"] = new System.Text.Json.Nodes.JsonObject { [OrderNumberMember] = instruction.OrderNumber },
+            ["metadata"] = new JsonObject { [OrderNumberMember] = instruction.OrderNumber },
         };
 
         // Omitted when the host language has no resolved locale, leaving the choice to Mollie
@@ -71,7 +72,7 @@ internal static class MollieRequests
         var email = UsableEmail(instruction.PayerEmail);
         if (email is not null)
         {
-            body["billingAddress"] = new System.Text.Json.Nodes.JsonObject { ["email"] = email };
+            body["billingAddress"] = new JsonObject { ["email"] = email };
         }
 
         var webhookUrl = MollieWebhook.UrlFor(instruction.CallbackBaseUrl);
@@ -97,7 +98,7 @@ internal static class MollieRequests
     {
         // The amount comes from the currency's zero-value text instead of converting 0 minor
         // units. No webhook, locale or metadata is attached to this body.
-        var body = new System.Text.Json.Nodes.JsonObject
+        var body = new JsonObject
         {
             ["amount"] = Amount(currency, MollieCurrencies.ToZeroValueText(currency)),
             ["description"] = SaveMethodDescription,
@@ -117,14 +118,14 @@ internal static class MollieRequests
         string customerId,
         string mandateId,
         string chargeKey) =>
-        new System.Text.Json.Nodes.JsonObject
+        new JsonObject
         {
             ["amount"] = Money(currency, amountMinor),
             ["description"] = description,
             ["customerId"] = customerId,
             ["mandateId"] = mandateId,
             ["sequenceType"] = RecurringSequence,
-            ["metadata"] = new System.Text.Json.Nodes.JsonObject { [ChargeKeyMember] = chargeKey },
+            ["metadata"] = new JsonObject { [ChargeKeyMember] = chargeKey },
         }.ToJsonString();
 
     /// <summary>Serializes a customer record. The <c>clientReference</c> metadata
@@ -133,9 +134,9 @@ internal static class MollieRequests
     /// other host datum.</summary>
     public static string Customer(string clientReference, string? email, string? name)
     {
-        var body = new System.Text.Json.Nodes.JsonObject
+        var body = new JsonObject
         {
-            ["metadata"] = new System.Text.Json.Nodes.JsonObject { [ClientReferenceMember] = clientReference },
+            ["metadata"] = new JsonObject { [ClientReferenceMember] = clientReference },
         };
 
         // A blank or whitespace-only name is omitted instead of sent empty; a real one is trimmed
@@ -162,7 +163,7 @@ internal static class MollieRequests
     /// absent one is not serialized as an empty member.</summary>
     public static string Refund(MollieCurrency currency, long amountMinor, string? hostRefundId)
     {
-        var body = new System.Text.Json.Nodes.JsonObject
+        var body = new JsonObject
         {
             ["amount"] = Money(currency, amountMinor),
         };
@@ -170,7 +171,7 @@ internal static class MollieRequests
         // Only null is skipped; an empty string is still written as the refund id.
         if (hostRefundId is not null)
         {
-            body["metadata"] = new System.Text.Json.Nodes.JsonObject { [RefundIdMember] = hostRefundId };
+            body["metadata"] = new JsonObject { [RefundIdMember] = hostRefundId };
         }
 
         return body.ToJsonString();
@@ -179,13 +180,13 @@ internal static class MollieRequests
     /// <summary>
     /// Both helpers emit the same currency/value pair; value is always text, never a JSON number.
     /// </summary>
-    private static System.Text.Json.Nodes.JsonObject Money(MollieCurrency currency, long amountMinor) =>
+    private static JsonObject Money(MollieCurrency currency, long amountMinor) =>
         Amount(currency, MollieCurrencies.ToValueText(amountMinor, currency));
 
     /// <summary>
     /// Currency is written as the ISO alpha code carried by MollieCurrency.
     /// </summary>
-    private static System.Text.Json.Nodes.JsonObject Amount(MollieCurrency currency, string valueText) => new()
+    private static JsonObject Amount(MollieCurrency currency, string valueText) => new()
     {
         ["currency"] = currency.Alpha,
         ["value"] = valueText,
