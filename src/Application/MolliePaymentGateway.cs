@@ -227,7 +227,7 @@ public sealed class MolliePaymentGateway :
     public async Task<string> RefundAsync(string gatewayOrderId, long amountMinor, CancellationToken ct)
         => (await RefundCoreAsync(gatewayOrderId, amountMinor, hostRefundId: null, currencyNumeric: null, ct))
             .Id
-            ?? throw new MollieApiException("create refund", 0);
+            ?? throw new MollieApiException("create refund", MollieApiException.TransportFailure);
 
     /// <inheritdoc />
     public async Task<string> RefundAsync(RefundInstruction instruction, CancellationToken ct)
@@ -250,7 +250,7 @@ public sealed class MolliePaymentGateway :
             ct);
 
         return StateOf(refund)
-               ?? throw new MollieApiException("create refund", 0, MollieRefundStatus.Unknown.ToString());
+               ?? throw new MollieApiException("create refund", MollieApiException.TransportFailure, MollieRefundStatus.Unknown.ToString());
     }
 
     /// <remarks>Throws: <see cref="ArgumentException"/>, <see cref="MollieApiException"/> and
@@ -374,7 +374,7 @@ public sealed class MolliePaymentGateway :
 
             // Mollie took the refund and ruled it failed, so nothing is owed back; the
             // next attempt asks again and gets a new one.
-            throw new MollieApiException("create refund", 0, status.ToString());
+            throw new MollieApiException("create refund", MollieApiException.TransportFailure, status.ToString());
         }
 
         return refund;
@@ -588,7 +588,7 @@ public sealed class MolliePaymentGateway :
             return (id, checkoutUrl);
         }
 
-        throw new MollieApiException("create payment", 0);
+        throw new MollieApiException("create payment", MollieApiException.TransportFailure);
     }
 
     private static void RequireHttpsReturnUrl(string? returnUrl, string parameterName)

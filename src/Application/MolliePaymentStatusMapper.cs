@@ -56,7 +56,7 @@ internal static class MolliePaymentStatusMapper
         // payment as pending.
         var currency = MollieCurrencies.FromAlpha(payment.CurrencyCode);
         var amountMinor = currency is null
-            ? (long?)null
+            ? null
             : MollieCurrencies.ToMinor(payment.Value, currency);
 
         // Any one failed check is enough, and the warning does not say which one failed.

@@ -76,8 +76,8 @@ internal sealed class MollieStoredMethods
         // raised where it happened instead of surfacing later as a charge against nothing.
         if (!MollieIdentifiers.IsCustomerId(customerId))
         {
-            // Status 0 is TransportFailure, so the message reads "no usable response".
-            throw new MollieApiException("create customer", 0, null);
+            // TransportFailure makes the message read "no usable response".
+            throw new MollieApiException("create customer", MollieApiException.TransportFailure);
         }
 
         // The id is stored only after it has passed the shape check.

@@ -289,9 +289,9 @@ internal sealed class MollieApiClient : IMollieApi
         // timeout can raise, and the typed Refused/Status/OverCapacity faults. None
         // include the request URI, the key or the body text.
         _logger.LogWarning("Mollie {Operation} failed in transport: {Fault}", operation, ex.Fault);
-        // Status 0 marks "no usable HTTP answer", the same value Read uses for an undecodable
-        // success body.
-        return new MollieApiException(operation, 0, null, null);
+        // TransportFailure marks "no usable HTTP answer", the same value Read uses for an
+        // undecodable success body.
+        return new MollieApiException(operation, MollieApiException.TransportFailure);
     }
 
     /// <summary>
@@ -319,7 +319,7 @@ internal sealed class MollieApiClient : IMollieApi
 
         // A null title is logged as an empty value; the body text itself is never logged.
         _logger.LogWarning("Mollie {Operation} answered HTTP {Status} {Title}", operation, httpStatus, title);
-        return new MollieApiException(operation, httpStatus, title, null);
+        return new MollieApiException(operation, httpStatus, title);
     }
 
     /// <summary>
@@ -335,13 +335,13 @@ internal sealed class MollieApiClient : IMollieApi
             // A body of literal null deserializes to null and is treated as a mismatch like
             // malformed JSON; members merely absent do not throw and arrive as null on the record.
             return JsonSerializer.Deserialize<T>(text, JsonOptions)
-                ?? throw new MollieApiException(operation, 0, null, null);
+                ?? throw new MollieApiException(operation, MollieApiException.TransportFailure);
         }
         catch (JsonException ex)
         {
             // The JsonException is kept as the cause, so its path and position remain available
             // for diagnosis.
-            throw new MollieApiException(operation, 0, null, ex);
+            throw new MollieApiException(operation, MollieApiException.TransportFailure, null, ex);
         }
     }
 
