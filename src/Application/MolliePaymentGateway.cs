@@ -11,6 +11,7 @@ using Renrelia.Hostpanel.Plugins.Mollie.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.Mollie.Domain;
 using Renrelia.Hostpanel.Plugins.Mollie.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.Mollie.Infrastructure;
+using Renrelia.Hostpanel.Plugins.Mollie.Infrastructure.Configuration;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
@@ -640,7 +641,7 @@ public sealed class MolliePaymentGateway :
             : null;
 
     private static string ApiKeySetting(MollieMode mode)
-        => mode == MollieMode.Test ? "test_api_key" : "live_api_key";
+        => mode == MollieMode.Test ? MollieConfigKeys.TestApiKey : MollieConfigKeys.LiveApiKey;
 
     private static string ModeName(MollieMode mode)
         => mode == MollieMode.Test ? TestModeName : LiveModeName;
@@ -650,7 +651,7 @@ public sealed class MolliePaymentGateway :
     /// way as an unknown one.
     /// </summary>
     private MollieMode ConfiguredMode()
-        => GetConfig("mode") is { } mode
+        => GetConfig(MollieConfigKeys.Mode) is { } mode
             ? mode.Trim().ToLowerInvariant() switch
             {
                 TestModeName => MollieMode.Test,
@@ -669,7 +670,7 @@ public sealed class MolliePaymentGateway :
     /// This setting holds the alphabetic currency code, whereas instructions carry numeric codes.
     /// </summary>
     private MollieCurrency ConfiguredCurrency()
-        => GetConfig("currency") is { } currency && currency.Trim() is { Length: > 0 } trimmed
+        => GetConfig(MollieConfigKeys.Currency) is { } currency && currency.Trim() is { Length: > 0 } trimmed
             ? MollieCurrencies.FromAlpha(trimmed)
               ?? throw new InvalidOperationException($"Mollie: '{trimmed}' is not a currency Mollie settles in.")
             : throw new InvalidOperationException("Mollie: the 'currency' setting is required.");

@@ -22,7 +22,7 @@ internal static class MollieEndpoints
     /// user input, but they are escaped anyway: the cost is nil and an unescaped
     /// value would let <c>..</c> traverse to an unrelated endpoint. A refund id is
     /// a single path segment but must be escaped like any other untrusted value.</summary>
-    public static string Payment(string paymentId) => $"/v2/payments/{Uri.EscapeDataString(paymentId)}";
+    public static string Payment(string paymentId) => $"{Payments}/{Uri.EscapeDataString(paymentId)}";
     /// <summary>
     /// Refund paths build on Payment, so the payment id is escaped exactly once.
     /// </summary>
