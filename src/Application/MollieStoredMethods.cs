@@ -17,8 +17,6 @@ namespace Renrelia.Hostpanel.Plugins.Mollie.Application;
 /// </remarks>
 internal sealed class MollieStoredMethods
 {
-    private const string FirstSequenceDoc = "";
-
     /// <summary>The answer when Mollie says there is no such resource, returned as data rather than raised.</summary>
     private const int NotFoundStatus = 404;
 

@@ -12,7 +12,7 @@ namespace Renrelia.Hostpanel.Plugins.Mollie.Infrastructure;
 /// </summary>
 internal static class MollieRequests
 {
-    /// <summary>Metadata key under which a provider refund id travels. Exposed so
+    /// <summary>Metadata key under which the host's refund id travels. Exposed so
     /// the wire decoder reads the same contract this client writes.</summary>
     public const string RefundIdMember = "refundId";
 
